@@ -35,13 +35,18 @@ class Program
 	}
 
 	/// <summary>
-	/// Returns the index-th argument only when it is not an option, since options still consume
-	/// index slots; a missing argument yields an empty string.
+	/// Returns the index-th argument that is not an option; options take no index slot, and a
+	/// missing argument yields an empty string.
 	/// </summary>
 	static string GetArg(ref string[] args, int index)
 	{
 		foreach(string arg in args)
 		{
+			if(arg != "" && arg[0] == '-')
+			{
+				continue;
+			}
+
 			if(arg != "" && arg[0] != '-' && index == 0)
 			{
 				return arg;
@@ -107,11 +112,7 @@ class Program
 		{
 			InitFTPrequest(ref args);
 			request.Method = WebRequestMethods.Ftp.UploadFile;
-			// The local file is read as text and re-encoded as UTF-8, so the uploaded bytes can
-			// differ from the file on disk.
-			StreamReader fr = new StreamReader(GetArg(ref args, 4));
-			byte[] b = System.Text.Encoding.UTF8.GetBytes(fr.ReadToEnd());
-			fr.Close();
+			byte[] b = File.ReadAllBytes(GetArg(ref args, 4));
 			// ContentLength must be set before GetRequestStream opens the data connection.
 			request.ContentLength = b.Length;
 			Stream sw = request.GetRequestStream();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 internal class ParseList
@@ -60,8 +61,7 @@ internal class ParseList
 	}
 
 	/// <summary>
-	/// Expects "MM-dd-yy  hh:mmtt  &lt;DIR&gt;|size  name"; a name containing spaces keeps only its
-	/// first word.
+	/// Expects "MM-dd-yy  hh:mmtt  &lt;DIR&gt;|size  name"; the name is the whole rest of the line.
 	/// </summary>
 	private static FileStruct ParseFileStructFromWindowsStyleRecord(string Record)
 	{
@@ -82,15 +82,11 @@ internal class ParseList
 		}
 		else
 		{
-			string[] strs = processstr.Split(' ');
-
-			processstr = strs[1].Trim();
+			f.Size = long.Parse(_cutSubstringFromStringWithTrim(ref processstr, ' ', 0));
 			f.Attributes = 0;
 		}
 
 		f.Name = processstr;
-
-		f.Size = 0;
 
 		return f;
 	}
@@ -144,9 +140,10 @@ internal class ParseList
 			f.Size = long.Parse(_cutSubstringFromStringWithTrim(ref processstr, ' ', 0));
 			f.Attributes = 0;
 		}
-		// Searching for a space from index 8 takes the date field, e.g. "Nov 25  2002", as one
-		// piece; the rest is the name.
-		f.CreateTime = DateTime.Parse(_cutSubstringFromStringWithTrim(ref processstr, ' ', 8));
+		// Searching for a space from index 8 takes the date field, e.g. "Nov 25  2002" or
+		// "Dec  3 19:48" (this year), as one piece; the rest is the name.
+		f.CreateTime = DateTime.ParseExact(_cutSubstringFromStringWithTrim(ref processstr, ' ', 8),
+			new string[] { "MMM d HH:mm", "MMM d yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces);
 		f.Name = processstr;
 
 		return f;

@@ -77,7 +77,7 @@ class Program
             Console.WriteLine("parse,");
             string target_url = GetArg(ref args, 1);
             Uri uri = new Uri(target_url);
-            string target_path = uri.AbsolutePath; // /dav/test
+            string target_path = Uri.UnescapeDataString(uri.AbsolutePath); // /dav/test
             // XML パース
             XmlDocument xmldoc = new XmlDocument();
             xmldoc.Load(st_response);
@@ -90,12 +90,12 @@ class Program
             {
                 // href 取得
                 XmlNode href_node = xmlnode.SelectSingleNode("d:href", xmlns);
-                string href = Uri.UnescapeDataString(href_node.InnerXml);
+                string href = Uri.UnescapeDataString(href_node.InnerText);
                 // The server may send either the full URL or just the path. Stripping both forms
                 // leaves a name relative to the listed folder. The folder's own entry becomes
                 // empty and is skipped.
-                if (href.StartsWith(target_url))
-                    href = href.Substring(target_url.Length);
+                if (href.StartsWith(Uri.UnescapeDataString(target_url)))
+                    href = href.Substring(Uri.UnescapeDataString(target_url).Length);
                 if (href.StartsWith(target_path))
                     href = href.Substring(target_path.Length);
                 if (href.Length == 0)
