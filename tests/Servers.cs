@@ -10,8 +10,8 @@ using System.Text.RegularExpressions;
 public sealed class Servers : IDisposable
 {
     static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    public static readonly string Ftp = Path.Combine(Repo, "001_part/bin/Debug/net48/FTPcommand.exe");
-    public static readonly string Dav = Path.Combine(Repo, "002_part/bin/Debug/net48/WebDAVcommand.exe");
+    static readonly string Ftp = Path.Combine(Repo, "001_part/bin/Debug/net48/FTPcommand.exe");
+    static readonly string Dav = Path.Combine(Repo, "002_part/bin/Debug/net48/WebDAVcommand.exe");
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "cmdtest-" + Guid.NewGuid().ToString("N"));
     public string FtpRoot => Path.Combine(Dir, "ftp");
@@ -34,8 +34,10 @@ public sealed class Servers : IDisposable
         int ftpPort = FreePort(), davPort = FreePort();
         FtpUrl = $"ftp://127.0.0.1:{ftpPort}/";
         DavUrl = $"http://127.0.0.1:{davPort}/";
-        var psi = Start("/usr/bin/python3", Path.Combine(Repo, "tests/ftpserver.py"), FtpRoot, ftpPort.ToString(), cert, "user", "pass");
-        ftpServer = Process.Start(psi);
+        ftpServer = Process.Start(Start("/usr/bin/python3", Path.Combine(Repo, "tests/ftpserver.py"), FtpRoot, ftpPort.ToString(), cert, "user", "pass"));
+        // Its log is read and dropped, so that a full pipe never stops the server.
+        ftpServer.BeginOutputReadLine();
+        ftpServer.BeginErrorReadLine();
 
         Tool("htpasswd", "-bc", Path.Combine(Dir, "htpasswd"), "user", "pass");
         conf = Path.Combine(Dir, "httpd.conf");
@@ -83,7 +85,7 @@ Require valid-user
     }
 
     /// <summary>Runs a program to its end and returns its exit code and what it printed.</summary>
-    public (int Code, string Output) Run(string file, params string[] args)
+    (int Code, string Output) Run(string file, params string[] args)
     {
         using var p = Process.Start(Start(file, args));
         var err = p.StandardError.ReadToEndAsync();
