@@ -13,9 +13,9 @@ public class ParseListTests
     }
 
     [Fact]
-    public void UnixStyleDatesWithTimeOrYear()
+    public void UnixStyleSkipsTotalLineAndReadsDates()
     {
-        var list = ParseList.GetList("-rw-r--r--   1 owner group 6 Jan  3 09:05 a b\n-rw-r--r--   1 owner group 6 Nov 25  2002 old\n");
+        var list = ParseList.GetList("total 8\n-rw-r--r--   1 owner group 6 Jan  3 09:05 a b\n-rw-r--r--   1 owner group 6 Nov 25  2002 old\n");
         Assert.Equal(new DateTime(DateTime.Now.Year, 1, 3, 9, 5, 0), list[0].CreateTime);
         Assert.Equal("a b", list[0].Name);
         Assert.Equal(new DateTime(2002, 11, 25), list[1].CreateTime);

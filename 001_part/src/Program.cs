@@ -103,6 +103,12 @@ class Program
 			sw.WriteLine("error");
 			FTPerrorresponse(e);
 		}
+		catch(Exception e)
+		{
+			// A listing that cannot be parsed is marked the same way.
+			sw.WriteLine("error");
+			Console.WriteLine(e.Message);
+		}
 		sw.Close();
 	}
 

@@ -38,13 +38,16 @@ internal class ParseList
 			if (_directoryListStyle != FileListStyle.Unknown && s != "")
 			{
 				FileStruct f = new FileStruct();
-				// "." and ".." entries are dropped.
+				// "." and ".." entries, and the "total" line of a Unix listing, are dropped.
 				f.Name = "..";
 
 				switch (_directoryListStyle)
 				{
 					case FileListStyle.UnixStyle:
-						f = ParseFileStructFromUnixStyleRecord(s);
+						if (!s.StartsWith("total "))
+						{
+							f = ParseFileStructFromUnixStyleRecord(s);
+						}
 						break;
 					case FileListStyle.WindowsStyle:
 						f = ParseFileStructFromWindowsStyleRecord(s);

@@ -152,10 +152,16 @@ class Program
         }
         catch (WebException e)
         {
-            // Only web errors are caught here. The "error" line lets the program reading the
-            // listing tell a failed request from an empty folder.
+            // The "error" line lets the program reading the listing tell a failed request from an
+            // empty folder.
             listfile.WriteLine("error");
             WebDAVerrorresponse(e);
+        }
+        catch (Exception e)
+        {
+            // A reply that cannot be read as a listing is marked the same way.
+            listfile.WriteLine("error");
+            Console.WriteLine(e.Message);
         }
         listfile.Close();
     }
