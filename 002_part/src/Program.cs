@@ -313,7 +313,6 @@ class Program
     /// </summary>
     private static string ToListFileSize(long num)
     {
-        string ret = (num >> 32) + "." + (num & 0xffffffff);
-        return ret;
+        return (num >> 32) + "." + (num & 0xffffffff);
     }
 }
