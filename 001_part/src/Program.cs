@@ -47,7 +47,7 @@ class Program
 				continue;
 			}
 
-			if(arg != "" && arg[0] != '-' && index == 0)
+			if(arg != "" && index == 0)
 			{
 				return arg;
 			}
