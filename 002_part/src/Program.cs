@@ -101,7 +101,7 @@ class Program
                 if (href.Length == 0)
                     continue;
                 // 属性読込み
-                int ymode = 0;
+                int fmode = 0;
                 string fname = "";
                 long fsize = 0;
                 long ftime = 0;
@@ -128,7 +128,7 @@ class Program
                         continue;   // ファイル名 "/" エントリは読み捨てる
                     // Directories are written as 0x10 and files keep 0. The value is written in
                     // hex after "A:H".
-                    ymode = 0x10;
+                    fmode = 0x10;
                     sp = href.LastIndexOf("/", sp - 1);
                     if (sp < 0)
                         sp = 0;
@@ -145,7 +145,7 @@ class Program
                     fname = href.Substring(sp);
                 }
                 // リストファイル書き出し
-                listfile.WriteLine("\"" + fname + "\",A:H" + ymode.ToString("x") + ",W:" + ToListFileSize(ftime) + ",S:" + ToListFileSize(fsize));
+                listfile.WriteLine("\"" + fname + "\",A:H" + fmode.ToString("x") + ",W:" + ToListFileSize(ftime) + ",S:" + ToListFileSize(fsize));
             }
             st_response.Close();
             response.Close();
